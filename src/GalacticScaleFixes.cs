@@ -660,9 +660,17 @@ namespace GalacticScalePatch
             return !PressOnControl();
         }
 
+        // Harmony merges several HarmonyPatch attributes on one method into a single target, so each
+        // flatten method gets its own entry into BlueprintCore.
         [HarmonyTranspiler]
         [HarmonyPatch(typeof(BuildTool_BlueprintPaste), nameof(BuildTool_BlueprintPaste.TryComputeFlattenTerrainReformOnOrigin))]
+        private static IEnumerable<CodeInstruction> BlueprintCoreOnOrigin(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod) => BlueprintCore(instructions, __originalMethod);
+
+        [HarmonyTranspiler]
         [HarmonyPatch(typeof(BuildTool_BlueprintPaste), nameof(BuildTool_BlueprintPaste.TryComputeFlattenTerrainReform))]
+        private static IEnumerable<CodeInstruction> BlueprintCoreTry(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod) => BlueprintCore(instructions, __originalMethod);
+
+        [HarmonyTranspiler]
         [HarmonyPatch(typeof(BuildTool_BlueprintPaste), nameof(BuildTool_BlueprintPaste.ComputeFlattenTerrainReform))]
         private static IEnumerable<CodeInstruction> BlueprintCore(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
         {
