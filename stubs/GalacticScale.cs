@@ -53,7 +53,7 @@ namespace GalacticScale
                     star.planets[j] = new PlanetData
                     {
                         star = star, index = j, name = star.name + " " + (char)('a' + j), algoId = 1, seed = random.Next(),
-                        type = gas ? EPlanetType.Gas : (EPlanetType)random.Next(1, 4), realRadius = gas ? 800 : random.Next(100, 301),
+                        type = gas ? EPlanetType.Gas : (EPlanetType)random.Next(1, 4), realRadius = gas ? 600 : random.Next(100, 301),
                         precision = gas ? 16 : 24, mod_x = random.NextDouble() * 2, mod_y = random.NextDouble() * 2,
                         uPosition = new VectorLF3(star.position.x, star.position.y, j) * 40000,
                     };
