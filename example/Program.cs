@@ -7,7 +7,9 @@ using System.Threading;
 using GalacticScale;
 using BepInEx.Bootstrap;
 using HarmonyLib;
+using UnityEngine;
 using Logger = BepInEx.Logging.Logger;
+using Object = UnityEngine.Object;
 
 int mark = 0;
 void Section(string title)
@@ -39,5 +41,26 @@ foreach (string line in PlanetModelingManager.planetScanThreadLogs) Console.Writ
 PlanetModelingManager.planetScanThreadFlag = PlanetModelingManager.ThreadFlag.Ending;
 scanThread.Join();
 Console.WriteLine("  scan thread flag: " + PlanetModelingManager.planetScanThreadFlag);
+
+Section("== A theme made from a vanilla one, then dropped by a settings reset");
+GSTheme vanilla = ThemeLibrary.Vanilla()["Mediterranean"], theme = new GSTheme("Red Mediterranean") { terrainTint = new Color(1, 0.4f, 0.4f) };
+theme.CopyFrom(vanilla);
+string texturePath = Path.GetTempFileName();
+File.WriteAllBytes(texturePath, new byte[] { 137, 80, 78, 71 });
+Material material = theme.terrainMat = theme.CreateMaterial(vanilla.terrainMat, texturePath, texturePath);
+theme.ProcessTints();
+theme.AmbientSettings.Color = new Color(1, 0.6f, 0.6f);
+theme.AmbientSettings.ToTheme(theme);
+GSSettings.ThemeLibrary[theme.Name] = theme;
+Object[] made = { theme.oceanMat, theme.atmosMat, theme.cloudMat, theme.ambientDesc, material, material.GetTexture("_MainTex"), theme.terrainMat, theme.ambientDesc.reflectionMap };
+GSSettings.Reset();
+File.Delete(texturePath);
+Console.WriteLine($"  {made.Count(r => r == null)} of {made.Length} of its resources destroyed; sound shared with vanilla: {ReferenceEquals(theme.ambientSfx, vanilla.ambientSfx)}");
+Console.WriteLine($"  vanilla intact: {vanilla.terrainMat != null && vanilla.ambientDesc != null && vanilla.ambientSfx != null && vanilla.AmbientSettings.ReflectionMap != null}");
+
+Section("== A missing .gs2 settings file, and an exception with an inner one");
+try { GS2.LoadSettingsFromJson("galaxies/missing.gs2"); }
+catch (FileNotFoundException e) { Console.WriteLine($"  {e.GetType().Name}: {e.Message} {e.FileName}"); }
+GS2.DumpException(new InvalidOperationException("Galaxy could not be built", new FormatException("Bad star count \"many\"")));
 
 Section("== done");
