@@ -63,4 +63,33 @@ try { GS2.LoadSettingsFromJson("galaxies/missing.gs2"); }
 catch (FileNotFoundException e) { Console.WriteLine($"  {e.GetType().Name}: {e.Message} {e.FileName}"); }
 GS2.DumpException(new InvalidOperationException("Galaxy could not be built", new FormatException("Bad star count \"many\"")));
 
+Section("== Galaxy select: the star count slider is dragged, then the star map is clicked");
+UIGalaxySelect select = UIRoot.instance.galaxySelect;
+select._OnOpen();
+void Frame(Vector3 pointer, bool left)
+{
+    Input.mousePosition = pointer;
+    Input.SetMouseButton(0, left);
+    Engine.Frame();
+}
+Vector3 handle = new Vector3(100, 35, 0);
+int rebuilds = PatchOnUIGalaxySelect.rebuilds;
+Frame(handle, true);
+for (int count = 9; count <= 12; count++)
+{
+    select.starCountSlider.value = count;
+    Frame(handle, true);
+    Console.WriteLine($"  slider at {count}, button held: {PatchOnUIGalaxySelect.rebuilds - rebuilds} rebuilds");
+}
+Frame(handle, false);
+Console.WriteLine($"  released: {PatchOnUIGalaxySelect.rebuilds - rebuilds} rebuild, {select.starmap.galaxyData.stars.Length} stars");
+StarData[] stars = select.starmap.galaxyData.stars;
+stars[0].position = handle;
+Frame(handle, true);
+Frame(handle, false);
+Console.WriteLine($"  click on the slider, over {stars[0].name}: selected {SystemDisplay.viewStar?.name ?? "nothing"}");
+Frame(stars[1].position, true);
+Frame(stars[1].position, false);
+Console.WriteLine($"  click on the map, over {stars[1].name}: selected {SystemDisplay.viewStar?.name ?? "nothing"}");
+
 Section("== done");
