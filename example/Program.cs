@@ -92,4 +92,27 @@ Frame(stars[1].position, true);
 Frame(stars[1].position, false);
 Console.WriteLine($"  click on the map, over {stars[1].name}: selected {SystemDisplay.viewStar?.name ?? "nothing"}");
 
+Section("== One blueprint (points 0.06 degrees apart) pasted on a small and on a large planet");
+foreach (float radius in new[] { 100f, 400f })
+{
+    var tool = new BuildTool_BlueprintPaste { planet = new PlanetData { realRadius = radius }, castGroundPos = new Vector3(0, radius, 0) };
+    for (int i = 1; i <= 30; i++) tool.bpPool.Add(new BuildPreview { lpos = new Vector3(i * 0.001f, 1, 0) * radius, lpos2 = new Vector3(0, 1, i * 0.001f) * radius });
+    Console.WriteLine($"  radius {radius}: {tool.ComputeFlattenTerrainReform(tool.castGroundPos)} of {2 * tool.bpPool.Count} points flattened");
+}
+
+Section("== Arrival at a star whose local planet loads with a broken surface, then 120 player ticks");
+StarData localStar = galaxy.stars[0];
+PlanetData local = localStar.planets[0];
+GameMain.data.ArriveStar(localStar);
+GameMain.data.ArrivePlanet(local);
+PlanetModelingManager.ModelPlanet(local);
+Camera.main.cullingMask = ~(1 << 12);
+local.meshRenderers[1].gameObject.layer = 12;
+PlanetSimulator simulator = local.gameObject.GetComponent<PlanetSimulator>();
+simulator.reformRenderer.enabled = false;
+GameMain.data.OnActivePlanetFactoryLoaded(local);
+simulator.reformRenderer.gameObject.SetActive(false);
+for (long tick = 1; tick <= 120; tick++) GameMain.mainPlayer.GameTick(tick);
+Console.WriteLine($"  slot {GameMain.universeSimulator.planetSimulators[0]?.gameObject.name}, chunk layer {local.meshRenderers[1].gameObject.layer}, reform shown {simulator.reformRenderer.enabled && simulator.reformRenderer.gameObject.activeSelf}");
+
 Section("== done");
