@@ -73,11 +73,12 @@ public class ScanTests : IDisposable
         SystemDisplay.viewStar = star;
         SystemDisplay.inSystemDisplay = true;
         Modeler.processing.Add(Rocky);
-        var scanPass = new Thread(() => { lock (PMM.planetProcessingLock) Thread.Sleep(300); });
-        scanPass.Start();
-        Thread.Sleep(50);
+        var held = new ManualResetEventSlim();
+        bool passEnded = false;
+        new Thread(() => { lock (PMM.planetProcessingLock) { held.Set(); Thread.Sleep(300); passEnded = true; } }).Start();
+        held.Wait();
         GS2.ProcessGalaxy(new GameDesc());
-        Assert.False(scanPass.IsAlive);
+        Assert.True(passEnded);
         Assert.Null(SystemDisplay.viewStar);
         Assert.False(SystemDisplay.inSystemDisplay);
         Assert.Empty(Modeler.processing);
