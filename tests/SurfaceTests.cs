@@ -21,12 +21,17 @@ public class SurfaceTests : IDisposable
         UIRoot.instance.uiGame.starmap.active = UIRoot.instance.uiGame.dysonEditor.active = false;
     }
 
-    /// <summary>The game's arrival: the star is made local before its planet is modelled and its factory loaded.</summary>
-    private void Arrive()
+    /// <summary>The game's arrival up to the factory load: the star is made local before its planet is modelled.</summary>
+    private void ArriveAndModel()
     {
         GameMain.data.ArriveStar(star);
         GameMain.data.ArrivePlanet(Planet);
         PlanetModelingManager.ModelPlanet(Planet);
+    }
+
+    private void Arrive()
+    {
+        ArriveAndModel();
         GameMain.data.OnActivePlanetFactoryLoaded(Planet);
     }
 
@@ -66,9 +71,7 @@ public class SurfaceTests : IDisposable
     [Fact]
     public void TheLocalPlanetSurfaceIsRepairedAfterItsFactoryLoads()
     {
-        GameMain.data.ArriveStar(star);
-        GameMain.data.ArrivePlanet(Planet);
-        PlanetModelingManager.ModelPlanet(Planet);
+        ArriveAndModel();
         Assert.Same(Sim, GameMain.universeSimulator.planetSimulators[0]);
         GameMain.universeSimulator.planetSimulators[0] = null;
         Camera.main.cullingMask = ~(1 << 12);
