@@ -272,27 +272,27 @@ namespace GalacticScalePatch
                 }
 
                 algorithm.CalcWaterPercent();
-                // Each duration is read and then the stopwatch is restarted, so num1, num2 and
-                // num3 are per-phase times in seconds.
-                double num1 = sw.duration;
+                // Each duration is read and then the stopwatch is restarted, so terrainSeconds,
+                // vegetablesSeconds and veinsSeconds are per-phase times.
+                double terrainSeconds = sw.duration;
                 sw.Begin();
                 calcPlanet.data.vegeCursor = 1;
                 // Gas giants skip vegetables and veins, but they still get a vein summary and
                 // birth points below.
                 if (calcPlanet.type != EPlanetType.Gas)
                     algorithm.GenerateVegetables();
-                double num2 = sw.duration;
+                double vegetablesSeconds = sw.duration;
                 sw.Begin();
                 calcPlanet.data.veinCursor = 1;
                 if (calcPlanet.type != EPlanetType.Gas)
                     algorithm.GenerateVeins();
                 calcPlanet.SummarizeVeinGroups();
                 calcPlanet.GenBirthPoints();
-                double num3 = sw.duration;
+                double veinsSeconds = sw.duration;
 
                 // Timings are appended only when the log list exists, and under that list's lock.
                 if (PlanetModelingManager.planetScanThreadLogs != null)
-                    lock (PlanetModelingManager.planetScanThreadLogs) PlanetModelingManager.planetScanThreadLogs.Add($"[Terrain]:{num1:F3}s " + $"[Vegetables]:{num2:F3}s " + $"[Veins]:{num3:F3}s  " + $"Planet: {calcPlanet.displayName}");
+                    lock (PlanetModelingManager.planetScanThreadLogs) PlanetModelingManager.planetScanThreadLogs.Add($"[Terrain]:{terrainSeconds:F3}s " + $"[Vegetables]:{vegetablesSeconds:F3}s " + $"[Veins]:{veinsSeconds:F3}s  " + $"Planet: {calcPlanet.displayName}");
 
             }
             finally
