@@ -676,12 +676,12 @@ namespace GalacticScalePatch
         {
             var code = new List<CodeInstruction>(instructions);
             // Each patched method must contain exactly two loads of the constant 0.0002.
-            Func<CodeInstruction, bool> definition = c => c.opcode == OpCodes.Ldc_R4 && c.operand is float f && f == 0.0002f;
-            Il.Require(Il.Count(code, definition) == 2, $"BuildTool_BlueprintPaste.{__originalMethod.Name} core 0.0002");
+            Func<CodeInstruction, bool> isCoreConstant = c => c.opcode == OpCodes.Ldc_R4 && c.operand is float f && f == 0.0002f;
+            Il.Require(Il.Count(code, isCoreConstant) == 2, $"BuildTool_BlueprintPaste.{__originalMethod.Name} core 0.0002");
             // Walking backwards keeps the indices of instructions not yet visited valid after each
             // insertion.
             for (int i = code.Count - 1; i >= 0; i--)
-                if (definition(code[i]))
+                if (isCoreConstant(code[i]))
                 {
                     // The constant is replaced by a load of this followed by a call, so the stack
                     // gets a radius-based float instead; the constant's labels move to the load.
