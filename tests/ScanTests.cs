@@ -1,4 +1,4 @@
-// Jobs 2, 3 and 4: the generation lock, the scan loop on its thread and the planet scan.
+// The generation lock, the scan loop on its thread and the planet scan.
 using System;
 using System.Linq;
 using System.Threading;

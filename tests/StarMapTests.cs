@@ -1,4 +1,4 @@
-// Jobs 8 and 9: in galaxy select, the star-map rebuild waits for the release, and clicks on controls are ignored.
+// In galaxy select, the star-map rebuild waits for the release, and clicks on controls are ignored.
 using System;
 using GalacticScale;
 using NebulaCompatibility;

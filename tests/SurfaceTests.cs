@@ -1,4 +1,4 @@
-// Jobs 10 and 11: the blueprint flatten threshold and the local planet surface repair.
+// The blueprint flatten threshold and the local planet surface repair.
 using System;
 using System.Linq;
 using GalacticScale;

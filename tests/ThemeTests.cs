@@ -1,4 +1,4 @@
-// Jobs 5, 6 and 7: theme resources, the required settings file and the full exception log.
+// Theme resources, the required settings file and the full exception log.
 using System;
 using System.IO;
 using System.Linq;
