@@ -292,7 +292,7 @@ namespace GalacticScalePatch
 
                 // Timings are appended only when the log list exists, and under that list's lock.
                 if (PlanetModelingManager.planetScanThreadLogs != null)
-                    lock (PlanetModelingManager.planetScanThreadLogs) PlanetModelingManager.planetScanThreadLogs.Add($"[Terrain]:{terrainSeconds:F3}s " + $"[Vegetables]:{vegetablesSeconds:F3}s " + $"[Veins]:{veinsSeconds:F3}s  " + $"Planet: {calcPlanet.displayName}");
+                    lock (PlanetModelingManager.planetScanThreadLogs) PlanetModelingManager.planetScanThreadLogs.Add($"[Terrain]:{terrainSeconds:F3}s [Vegetables]:{vegetablesSeconds:F3}s [Veins]:{veinsSeconds:F3}s  Planet: {calcPlanet.displayName}");
 
             }
             finally
